@@ -5,15 +5,19 @@ using Monocle;
 namespace Celeste.Mod.RenleTor.Entities {
     public partial class Basketball {
         private void OnCollideH(CollisionData data) {
-            if (hitSoundCooldown <= 0f) {
-                Audio.Play("event:/game/05_mirror_temple/crystaltheo_hit_side", Position);
-                hitSoundCooldown = 0.1f;
-            }
+            PlayHitSound();
             ImpactParticles(data.Direction);
             // Bounces back off the wall, losing a Friction share of its speed on both axes, as at
             // the level's side edges.
             Speed.X *= -(1f - Friction);
             Speed.Y *= 1f - Friction;
+        }
+
+        private void PlayHitSound() {
+            if (hitSoundCooldown <= 0f) {
+                Audio.Play("event:/game/05_mirror_temple/crystaltheo_hit_side", Position);
+                hitSoundCooldown = 0.1f;
+            }
         }
 
         private void OnCollideV(CollisionData data) {
@@ -23,9 +27,8 @@ namespace Celeste.Mod.RenleTor.Entities {
                     Audio.Play("event:/game/05_mirror_temple/crystaltheo_hit_ground", Position);
                     hardVerticalHitSoundCooldown = 0.5f;
                 }
-            } else if (hitSoundCooldown <= 0f) {
-                Audio.Play("event:/game/05_mirror_temple/crystaltheo_hit_side", Position);
-                hitSoundCooldown = 0.1f;
+            } else {
+                PlayHitSound();
             }
             ImpactParticles(data.Direction);
             Speed.X *= 1f - Friction;
