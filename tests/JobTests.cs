@@ -61,5 +61,10 @@ public class JobTests : RoomTest {
         Assert.Equal(2, All<Projectile>(room).Count);
         room.Play(48, "");
         Assert.True(player.Dead);
+
+        Room placed = Play(Floor + "player 100 172\nRenletor/Projectile 100 100 speedY=120 size=4");
+        Player target = Get<Player>(placed);
+        placed.Play(40, "");
+        Assert.True(target.Dead);
     }
 }

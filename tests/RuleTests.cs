@@ -141,7 +141,8 @@ public class RuleTests : RoomTest {
 
     [Fact]
     public void LegacyGhostHandsChaseThePlayerDownAfterTriggering() {
-        Room room = Play(Floor + "player 100 172\nRenletor/GhostHands 0 0 flagOnTrigger=caught\nframes 25");
+        // The hands' first frame comes before the player is in the room.
+        Room room = Play(Floor + "Renletor/GhostHands 0 0 flagOnTrigger=caught\nframes 1\nplayer 100 172\nframes 25");
         Player player = Get<Player>(room);
 
         Assert.False(player.Dead);
@@ -161,7 +162,7 @@ public class RuleTests : RoomTest {
     }
 
     [Fact]
-    public void ProjectilesVanishOnSolidsWithAgeAndWhenPlacedByAMap() {
+    public void ProjectilesVanishOnSolidsAndWithAge() {
         Room walled = Play(Floor + "Renletor/ProjectileSpawner 100 140 lifeTime=5\nframes 6");
         Projectile stopped = Assert.Single(All<Projectile>(walled));
         walled.Play(30, "");
@@ -173,7 +174,5 @@ public class RuleTests : RoomTest {
         Assert.NotNull(aging.Scene);
         open.Play(10, "");
         Assert.Null(aging.Scene);
-
-        Assert.Empty(All<Projectile>(Play("Renletor/Projectile 50 50 size=4\nframes 1")));
     }
 }

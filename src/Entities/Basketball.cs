@@ -268,7 +268,7 @@ namespace Celeste.Mod.RenleTor.Entities {
             // You still get the normal horizontal boost.
             if (Input.MoveY > 0) {
                 // Down held: the boost can only push the speed further down, never slow it.
-                player.Speed.Y = Math.Max(player.Speed.Y, Math.Min(player.Speed.Y + yeet.Y, yeet.Y));
+                player.Speed.Y = Math.Max(player.Speed.Y, Math.Max(player.Speed.Y + yeet.Y, yeet.Y));
             } else if (Input.Jump || Input.MoveY < 0) {
                 player.Speed.Y = Math.Min(player.Speed.Y, Math.Min(player.Speed.Y + yeet.Y, yeet.Y));
             }

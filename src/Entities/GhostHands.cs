@@ -86,7 +86,9 @@ namespace Celeste.Mod.RenleTor.Entities {
             }
             base.Update();
 
-            // Invisible by default each frame; only the final line makes the hands visible.
+            // Invisible by default each frame; only the transition fade and the final line make the
+            // hands visible.
+            float previousAlpha = sprite.Color.A / 255.0f;
             sprite.Color = filler.Color = new Color(0f, 0f, 0f, 0f);
             if (camera == null) {
                 return;
@@ -95,7 +97,7 @@ namespace Celeste.Mod.RenleTor.Entities {
             Position.Y = float.Floor(camera.Y); // so snap is barely visible when transitioning mid-air
             if (level.Transitioning) {
                 // fancy transition-out fade-out effect
-                float alpha = Calc.Approach(sprite.Color.A / 255.0f, 0f, 0.15f * sprite.Color.A / 255.0f + 0.05f);
+                float alpha = Calc.Approach(previousAlpha, 0f, 0.15f * previousAlpha + 0.05f);
                 sprite.Color = new Color(0.5f, 0.5f, 0.5f, 1f) * alpha;
                 return;
             }
@@ -174,7 +176,9 @@ namespace Celeste.Mod.RenleTor.Entities {
             }
             if (player == null) {
                 player = Scene.Tracker.GetEntity<Player>();
-                Position.X = LegacyCalcTargetPositionNotKillingPlayer();
+                if (player != null) {
+                    Position.X = LegacyCalcTargetPositionNotKillingPlayer();
+                }
                 return;
             }
             if (player.Dead) {

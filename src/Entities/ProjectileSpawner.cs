@@ -95,8 +95,8 @@ public class ProjectileSpawner : Entity
         public float lifeTime;
 
         /// <summary>
-        /// This map-placed projectile has no texture and its lifeTime keeps the default of 0, so it
-        /// is removed on its first update.
+        /// This map-placed projectile has no texture; without a lifeTime in its data it lives until
+        /// it hits a solid.
         /// </summary>
         public Projectile(EntityData data, Vector2 offset)
             : base(data.Position + offset)
@@ -104,6 +104,7 @@ public class ProjectileSpawner : Entity
             Depth = -11457;
             speed = data.Vector2("speedX", "speedY");
             acceleration = data.Vector2("accelerationX", "accelerationY");
+            lifeTime = data.Float("lifeTime", float.PositiveInfinity);
             Collider = new Circle(data.Float("size", 1f));
             Add(new PlayerCollider(OnPlayer));
         }
