@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Microsoft.Xna.Framework;
 using Monocle;
 using Celeste.Mod.Entities;
@@ -109,11 +108,11 @@ namespace Celeste.Mod.RenleTor.Entities {
             }
             if (EntityVersion >= 1) {
                 // Barriers are set collidable only for this one check and then turned back off.
-                foreach (SeekerBarrier e in Scene.Tracker.GetEntities<SeekerBarrier>().Cast<SeekerBarrier>()) {
+                foreach (SeekerBarrier e in Scene.Tracker.GetEntities<SeekerBarrier>()) {
                     e.Collidable = true;
-                    bool bbb = base.CollideCheck(e);
+                    bool touchesBarrier = base.CollideCheck(e);
                     e.Collidable = false;
-                    if (bbb) {
+                    if (touchesBarrier) {
                         Dead = true;
                         this.Collidable = false;
                         Sprite.Rate = 1f;
@@ -337,28 +336,28 @@ namespace Celeste.Mod.RenleTor.Entities {
         }
 
         private void ImpactParticles(Vector2 dir) {
-            float anginc;
+            float direction;
             Vector2 pos;
             Vector2 range;
             // Particles come from the side that was hit and point back away from the surface.
             if (dir.X > 0f) {
-                anginc = (float)Math.PI;
+                direction = (float)Math.PI;
                 pos = new Vector2(Right, base.Y - 4f);
                 range = Vector2.UnitY * 6f;
             } else if(dir.X < 0f) {
-                anginc = 0f;
+                direction = 0f;
                 pos = new Vector2(Left, base.Y - 4f);
                 range = Vector2.UnitY * 6f;
             } else if (dir.Y > 0f) {
-                anginc = (float)-(Math.PI / 2);
+                direction = (float)-(Math.PI / 2);
                 pos = new Vector2(base.X, Bottom);
                 range = Vector2.UnitX * 6f;
             } else {
-                anginc = (float)(Math.PI / 2);
+                direction = (float)(Math.PI / 2);
                 pos = new Vector2(base.X, Top);
                 range = Vector2.UnitX * 6f;
             }
-            Level.Particles.Emit(pImpact, 12, pos, range, anginc);
+            Level.Particles.Emit(pImpact, 12, pos, range, direction);
         }
 
         // gradient parametrized by the value "pos" is saturated to the ends on both ends, and there exists a default value
@@ -376,12 +375,12 @@ namespace Celeste.Mod.RenleTor.Entities {
                     if (pos <= gradient[i+1].Key) {
                         // Fraction between the two stops, from 0 to 1; each channel is blended in
                         // its saturation power and then returned to linear.
-                        float thingy = (pos - gradient[i].Key) / (gradient[i+1].Key - gradient[i].Key);
+                        float fraction = (pos - gradient[i].Key) / (gradient[i+1].Key - gradient[i].Key);
                         return new Color(
-                            MathF.Pow((1 - thingy) * MathF.Pow(gradient[i].Value.R / 255f, saturation) + thingy * MathF.Pow(gradient[i+1].Value.R / 255f, saturation), 1/saturation),
-                            MathF.Pow((1 - thingy) * MathF.Pow(gradient[i].Value.G / 255f, saturation) + thingy * MathF.Pow(gradient[i+1].Value.G / 255f, saturation), 1/saturation),
-                            MathF.Pow((1 - thingy) * MathF.Pow(gradient[i].Value.B / 255f, saturation) + thingy * MathF.Pow(gradient[i+1].Value.B / 255f, saturation), 1/saturation),
-                            MathF.Pow((1 - thingy) * MathF.Pow(gradient[i].Value.A / 255f, saturation) + thingy * MathF.Pow(gradient[i+1].Value.A / 255f, saturation), 1/saturation)
+                            MathF.Pow((1 - fraction) * MathF.Pow(gradient[i].Value.R / 255f, saturation) + fraction * MathF.Pow(gradient[i+1].Value.R / 255f, saturation), 1/saturation),
+                            MathF.Pow((1 - fraction) * MathF.Pow(gradient[i].Value.G / 255f, saturation) + fraction * MathF.Pow(gradient[i+1].Value.G / 255f, saturation), 1/saturation),
+                            MathF.Pow((1 - fraction) * MathF.Pow(gradient[i].Value.B / 255f, saturation) + fraction * MathF.Pow(gradient[i+1].Value.B / 255f, saturation), 1/saturation),
+                            MathF.Pow((1 - fraction) * MathF.Pow(gradient[i].Value.A / 255f, saturation) + fraction * MathF.Pow(gradient[i+1].Value.A / 255f, saturation), 1/saturation)
                         );
                     }
                 }
