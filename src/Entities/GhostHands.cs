@@ -142,8 +142,8 @@ namespace Celeste.Mod.RenleTor.Entities {
             float t = counter / (counterTriggerValue + 1);
             float targetPosition = player.Position.X - dirSign * 40 * (1 - t);
             // entity lerping towards the ideal position
-            float hands_speed = flagEnabled ? float.Clamp(0.1f + 0.9f * t, 0f, 1f) : 0.25f;
-            Position.X = float.Lerp(Position.X, targetPosition, hands_speed);
+            float handsSpeed = flagEnabled ? float.Clamp(0.1f + 0.9f * t, 0f, 1f) : 0.25f;
+            Position.X = float.Lerp(Position.X, targetPosition, handsSpeed);
             // cull for too fast camera warps
             Position.X = float.Clamp(Position.X, camera.Left - 320f, camera.Right + 320f);
 
@@ -162,15 +162,15 @@ namespace Celeste.Mod.RenleTor.Entities {
             float speed = 0.1f;
             Position.X = float.Lerp(Position.X, targetXPosition, speed);
             if (level.Transitioning) {
-                Position.Y = (float)Math.Floor((double)camera.Y);
-                float num = Calc.Approach(sprite.Color.A / 255f, 0f, 0.15f * sprite.Color.A / 255f + 0.05f);
-                sprite.Color = new Color(0.5f, 0.5f, 0.5f, 1f) * num;
+                Position.Y = (float)Math.Floor(camera.Y);
+                float alpha = Calc.Approach(sprite.Color.A / 255f, 0f, 0.15f * sprite.Color.A / 255f + 0.05f);
+                sprite.Color = new Color(0.5f, 0.5f, 0.5f, 1f) * alpha;
                 return;
             }
             if (camera == null) {
                 return;
             }
-            Position.Y = (float)Math.Floor((double)camera.Y);
+            Position.Y = (float)Math.Floor(camera.Y);
             if (triggered) {
                 return;
             }
@@ -220,7 +220,7 @@ namespace Celeste.Mod.RenleTor.Entities {
                 yield return null;
                 float destX = forbiddenDirection == Dir.Left ? camera.Right - Position.X : Position.X - camera.Left;
                 targetXPosition = Calc.Approach(targetXPosition, (float)Math.Floor(camera.position.X + (1 + dirSign) / 2 * sprite.Width), Math.Min(speed, 0.2f * destX));
-                Position.Y = (float)Math.Floor((double)camera.Y);
+                Position.Y = (float)Math.Floor(camera.Y);
                 // Kills the player as soon as the hands pass their X position from the side they
                 // came from.
                 if (!player.Dead && dirSign * Position.X > dirSign * player.Position.X) {
