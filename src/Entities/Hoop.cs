@@ -63,7 +63,7 @@ public class Hoop : Entity
                 {
                     // Particles fan out within 45 degrees either side of straight up (270
                     // degrees).
-                    float direction = Calc.Range(Calc.Random, 4.712389f - 0.7853982f, 4.712389f + 0.7853982f);
+                    float direction = Calc.Range(Calc.Random, 4.712389f - MathHelper.PiOver4, 4.712389f + MathHelper.PiOver4);
                     float distance = Calc.NextFloat(Calc.Random, 8f);
                     level.Particles.Emit(P_FireGray, Position + Calc.AngleToVector(direction, distance), direction);
                 }
@@ -175,8 +175,8 @@ public class Hoop : Entity
         // is activated, later drops do nothing.
         if (!Switch.Activated)
         {
-            (CollideFirst<Player>())?.ExplodeLaunch(Position);
-            (CollideFirst<TheoCrystal>())?.ExplodeLaunch(Position);
+            CollideFirst<Player>()?.ExplodeLaunch(Position);
+            CollideFirst<TheoCrystal>()?.ExplodeLaunch(Position);
             Audio.Play("event:/new_content/game/10_farewell/puffer_splode", Position);
 
             level.Add(new SummitCheckpoint.ConfettiRenderer(Position));
@@ -191,9 +191,9 @@ public class Hoop : Entity
             {
                 // 36 steps of 10 degrees each make one full ring of particles, each jittered by up
                 // to 2 degrees.
-                var num = 0.17453294f * i;
-                Vector2 position = Center + Calc.AngleToVector(num + Calc.Range(Calc.Random, -0.034906585f, 0.034906585f), Calc.Range(Calc.Random, 12, 18));
-                level.Particles.Emit(Seeker.P_Regen, position, num);
+                var angle = 0.17453294f * i;
+                Vector2 position = Center + Calc.AngleToVector(angle + Calc.Range(Calc.Random, -0.034906585f, 0.034906585f), Calc.Range(Calc.Random, 12, 18));
+                level.Particles.Emit(Seeker.P_Regen, position, angle);
             }
 
             if (Switch.Activate())
