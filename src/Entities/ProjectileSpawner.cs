@@ -80,8 +80,7 @@ public class ProjectileSpawner : Entity
                     acceleration = this.acceleration * vector;
                     break;
             }
-            Projectile projectile = new Projectile(position, speed, acceleration, size, texturePath, lifeTime);
-            Scene.Add(projectile);
+            Scene.Add(new Projectile(position, speed, acceleration, size, texturePath, lifeTime));
             // Any leftover fraction carries over to the next frame, so the average rate holds.
             projectileProgress--;
         }
@@ -143,7 +142,7 @@ public class ProjectileSpawner : Entity
             Collider origin = Collider;
             // The circle is swapped for its bounding box just for the solid test, then restored,
             // so the player still collides with the circle.
-            Collider = new Hitbox(origin.Size.X, origin.Size.Y, 0f - origin.HalfSize.X, 0f - origin.HalfSize.Y);
+            Collider = new Hitbox(origin.Size.X, origin.Size.Y, -origin.HalfSize.X, -origin.HalfSize.Y);
             if (CollideCheck<Solid>(Position)) RemoveSelf();
             Collider = origin;
         }
