@@ -9,7 +9,7 @@ using static Celeste.Mod.RenleTor.Entities.ProjectileSpawner;
 
 namespace RenleTor.Tests;
 
-public class JobTests : RoomTest {
+public class FeatureTests : RoomTest {
     [Fact]
     public void TheModuleLoadsWithItsSettingsSessionAndSaveData() {
         EverestModule module = Everest.LoadMod(Room.ModFolder());
